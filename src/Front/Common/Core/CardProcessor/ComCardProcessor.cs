@@ -214,7 +214,7 @@ namespace Brarovo.Front.Common.Core.CardProcessor
                     if (code.Contains('\r') || code.Contains('\n') ||
                         minBytesToReceive > 0 && minBytesToReceive <= length)
                     {
-                        code = code.Trim('\0').Trim('\r').Trim('\n');
+                        code = code.Trim('\0', '\r', '\n');
                         Log.Debug("Line from reader scanned " + code);
                     }
                     else
