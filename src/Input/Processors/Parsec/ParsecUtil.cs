@@ -68,6 +68,8 @@ namespace Brarovo.Input.Processors.Parsec
 			}
 		}
 
+		// The reader maker's exports as this code calls them: open, read the card code (0 for none),
+		// close; a nonzero result is a failure.
 		[DllImport("prx08.dll")]
 		private static extern int prx_open();
 
