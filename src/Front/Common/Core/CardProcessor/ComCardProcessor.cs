@@ -165,8 +165,11 @@ namespace Brarovo.Front.Common.Core.CardProcessor
 
 			private void port_DataReceived(object sender, SerialDataReceivedEventArgs e)
 			{
-			    int bytesCountToRead = port.BytesToRead;
-				if (port == null || e.EventType != SerialData.Chars || bytesCountToRead <= 0)
+			    // Close may run on another thread while this event is pending: the port is read
+			    // once, and a closed or dropped one is left alone.
+			    SerialPort serialPort = port;
+			    int bytesCountToRead = serialPort != null && serialPort.IsOpen ? serialPort.BytesToRead : 0;
+				if (e.EventType != SerialData.Chars || bytesCountToRead <= 0)
 				{
 					return;
 				}
@@ -189,7 +192,7 @@ namespace Brarovo.Front.Common.Core.CardProcessor
 				        // and is never shrunk; length, not data.Length, marks valid content.
 				        Array.Resize(ref data, length + bytesCountToRead);
 				    }
-			        length += port.Read(data, length, bytesCountToRead);
+			        length += serialPort.Read(data, length, bytesCountToRead);
 			        intercharacterTimer.Restart();
 				}
 				catch (Exception exception)
@@ -394,6 +397,8 @@ namespace Brarovo.Front.Common.Core.CardProcessor
 
 		public override void Configurate(ICardReaderConfig config)
 		{
+			// The old driver gives up its port, so the next Attach can open it again.
+			Detach();
             driver = new CardComDriver(config);
 			driver.CodeScanned += driver_CodeScanned;
 			addTrailingSlash = config.ComCardReaderAddTrailingSlash;
