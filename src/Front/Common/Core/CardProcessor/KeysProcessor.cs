@@ -88,7 +88,7 @@ namespace Brarovo.Front.Common.Core.CardProcessor
 					}
 				}
 					//если таймер
-				else if (msg.message == WinApi.WM_TIMER && (IntPtr) msg.wParam == idTimer &&
+				else if (msg.message == WinApi.WM_TIMER && msg.wParam == idTimer &&
 						 msg.hwnd == IntPtr.Zero)
 				{
 					// The timeout reports failure and then releases the captured keys as ordinary
@@ -129,7 +129,7 @@ namespace Brarovo.Front.Common.Core.CardProcessor
 		public override void Configurate(ICardReaderConfig config)
 		{
 			processor = config.IsUnicode
-							? (KeyboardMessageProcessor) new UnicodeMessageProcessor()
+							? new UnicodeMessageProcessor()
 							: new AnsiMessageProcessor();
 
 			processor.SetupPrefixAndSuffix(config.CardReaderPrefix, config.CardReaderSuffix);
