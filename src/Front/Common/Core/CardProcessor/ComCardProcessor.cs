@@ -277,11 +277,9 @@ namespace Brarovo.Front.Common.Core.CardProcessor
                         }
                     }
                     Log.Debug("Code scanned " + code);
-                    if (m != null)
+                    if (codeScanned != null)
                     {
-                        // The handler is copied into m, so a subscriber removed at the same time
-                        // does not cause a null call.
-                        m.Invoke(this, "", code);
+                        codeScanned.Invoke(this, "", code);
                     }
                 }
                 catch (Exception exception)
@@ -334,32 +332,30 @@ namespace Brarovo.Front.Common.Core.CardProcessor
 			public event CodeScannedHandler CodeScanned
 			{
 				// Lock-free add and remove: the handler is swapped in with CompareExchange and the
-				// swap is retried if another thread changed m in between.
+				// swap is retried if another thread changed codeScanned in between.
 				add
 				{
-					CodeScannedHandler prev = m;
+					CodeScannedHandler prev = codeScanned;
 					CodeScannedHandler next;
 					do
 					{
 						next = prev;
-						CodeScannedHandler lhs = next + value;
-						prev = Interlocked.CompareExchange(ref m, lhs, next);
+						prev = Interlocked.CompareExchange(ref codeScanned, next + value, next);
 					} while (prev != next);
 				}
 				remove
 				{
-					CodeScannedHandler prev = m;
+					CodeScannedHandler prev = codeScanned;
 					CodeScannedHandler next;
 					do
 					{
 						next = prev;
-						CodeScannedHandler lhs = next - value;
-						prev = Interlocked.CompareExchange(ref m, lhs, next);
+						prev = Interlocked.CompareExchange(ref codeScanned, next - value, next);
 					} while (prev != next);
 				}
 			}
 
-			private CodeScannedHandler m;
+			private CodeScannedHandler codeScanned;
 
 			public delegate void CodeScannedHandler(object sender, string name, string data);
 
