@@ -257,17 +257,17 @@ namespace Brarovo.Front.Common.Core.CardProcessor
                         {
                             if ((code.Length % 2) == 0)
                             {
-                                string barCode = string.Empty;
+                                string decimalCode = string.Empty;
                                 for (int i = 0; i <= (code.Length - 2); i+=2)
                                 {
                                     // Mode 2 converts each hex byte to a three-digit decimal.
                                     // Example: "0AFF" gives "010255".
-                                    barCode += int.Parse(code.Substring(i, 2), NumberStyles.HexNumber).ToString("D3", CultureInfo.InvariantCulture);
+                                    decimalCode += int.Parse(code.Substring(i, 2), NumberStyles.HexNumber).ToString("D3", CultureInfo.InvariantCulture);
                                 }
 
-                                if (!string.IsNullOrEmpty(barCode))
+                                if (!string.IsNullOrEmpty(decimalCode))
                                 {
-                                    code = barCode;
+                                    code = decimalCode;
                                 }
                             }
                             else
